@@ -15,6 +15,7 @@ namespace QuavaVex.HoneyIShrunkTheFactory
     {
         internal int Planet, Entity, Proto, Recipe; internal bool Lab, Bound, Fractionator, Exchanger, DoubleBaseBuffer; internal int BaseInput, BaseFluid, BaseProduct;
         internal RecipeExecuteData Original, Scaled; internal int Requested = 1, Active = 1;
+        internal int[] OutputBefore;
     }
 
     internal sealed class BatchEngine
