@@ -111,15 +111,20 @@ namespace UnityEngine
             if (target is null || target.destroyed) return;
             if (target is GameObject go)
             {
-                foreach (var child in go.transform.children.ToArray()) Destroy(child.gameObject);
-                foreach (var component in go.components.ToArray()) Destroy(component);
-                if (go.transform.parent != null) go.transform.parent.children.Remove(go.transform);
+                var transform = go.transform;
+                foreach (var child in transform.children.ToArray()) Destroy(child.gameObject);
+                foreach (var component in go.components.ToArray()) End(component);
+                if (transform.parent != null) transform.parent.children.Remove(transform);
                 go.destroyed = true;
                 return;
             }
-            var part = (Component)target;
+            End((Component)target);
+            ((Component)target).gameObject.components.Remove((Component)target);
+        }
+
+        static void End(Component part)
+        {
             part.destroyed = true;
-            part.gameObject.components.Remove(part);
             if (part is MonoBehaviour behaviour) { behaviour.Send("OnDestroy"); MonoBehaviour.live.Remove(behaviour); }
         }
 

@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using QuavaVex.HoneyIShrunkTheFactory;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Support
+{
+    /// <summary>A new game with the plugin loaded; the statics other mods may set start clear.</summary>
+    internal static Host Start(params Type[] before)
+    {
+        Plugin.ExternalRecipeOutput = null; Plugin.ExternalLabOutput = null;
+        Plugin.RegisterExternalPanel(null, null, null);
+        Plugin.RegisterExternalBuildingSettings(null, null);
+        Fractionation.CargoLimit = () => 30.0;
+        return new Host().Load(before);
+    }
+
+    internal static string Log(Action action)
+    {
+        var console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { action(); } finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
+    internal static BatchState State(this Host host, int entity) { return Plugin.Instance.Engine.States[BatchEngine.Key(1, entity)]; }
+    internal static bool HasState(this Host host, int entity) { return Plugin.Instance.Engine.States.ContainsKey(BatchEngine.Key(1, entity)); }
+}
