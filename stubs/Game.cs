@@ -613,10 +613,13 @@ public class PlanetFactory
         return id;
     }
 
-    /// <summary>A finished building placed directly, as a host builds its starting planet.</summary>
+    /// <summary>A building that stands on the planet already, as a host loads its starting planet.</summary>
     public int Build(int protoId, int recipeId = 0)
     {
-        return BuildFinally(AddPrebuild(new BuildPreview { protoId = protoId, recipeId = recipeId }));
+        int id = AddEntityDataWithComponents(new EntityData { protoId = protoId }, 0);
+        if (recipeId > 0 && entityPool[id].assemblerId > 0) factorySystem.assemblerPool[entityPool[id].assemblerId].SetRecipe(recipeId);
+        if (recipeId > 0 && entityPool[id].labId > 0) factorySystem.labPool[entityPool[id].labId].SetRecipe(recipeId);
+        return id;
     }
 
     public void RemoveEntityWithComponents(int id)

@@ -19,7 +19,7 @@ public class LoadTests
         Assert.Contains("Honey I Shrunk the Factory 0.3.3 ready.", log);
         Assert.NotNull(Plugin.Instance.Panel);
         var patches = typeof(Plugin).Assembly.GetTypes().Count(t => t.GetCustomAttributes<HarmonyPatch>().Any());
-        var patched = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
+        var patched = Support.Patched().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
         Assert.Equal(patches, patched);
     }
 
@@ -38,7 +38,7 @@ public class LoadTests
         Assert.Contains("supports single-player only", log);
         Assert.Null(Plugin.Instance.Panel);
         Assert.False(Plugin.RegisterRecipeOutputProvider(t => 2, () => 2));
-        Assert.Empty(Harmony.GetAllPatchedMethods());
+        Assert.Empty(Support.Patched());
     }
 
     [Fact]
@@ -51,6 +51,6 @@ public class LoadTests
         string log = Support.Log(() => Support.Start(type.CreateType()));
         Assert.Contains("Batch support could not be enabled", log);
         Assert.Null(Plugin.Instance.Panel);
-        Assert.Empty(Harmony.GetAllPatchedMethods());
+        Assert.Empty(Support.Patched());
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using QuavaVex.HoneyIShrunkTheFactory;
 using Xunit;
 
@@ -27,5 +28,7 @@ static class Support
     }
 
     internal static BatchState State(this Host host, int entity) { return Plugin.Instance.Engine.States[BatchEngine.Key(1, entity)]; }
+    internal static bool PanelShown(this Host host) { var root = host.Panel<UnityEngine.GameObject>("root"); return root != null && root.activeSelf; }
+    internal static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> Patched() { return HarmonyLib.Harmony.GetAllPatchedMethods().Where(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0); }
     internal static bool HasState(this Host host, int entity) { return Plugin.Instance.Engine.States.ContainsKey(BatchEngine.Key(1, entity)); }
 }
