@@ -4,24 +4,16 @@ using Xunit;
 
 public class AssemblerTests
 {
-    /// <summary>Ticks until the building finishes a cycle; what that cycle added to the statistics.</summary>
-    static int NextCycle(Host host, int item)
-    {
-        int before = host.Made(item);
-        for (int t = 0; t < 1000 && host.Made(item) == before; t++) host.Tick();
-        return host.Made(item) - before;
-    }
-
     [Fact]
     public void ApplyingTenThroughThePanelMakesTenTimesPerCycle()
     {
         var host = Support.Start();
         int plain = host.Build(Host.Assembler, Host.GearRecipe);
-        Assert.Equal(1, NextCycle(host, Host.Gear));
+        Assert.Equal(1, Support.NextCycle(host, Host.Gear));
         host.Factory.RemoveEntityWithComponents(plain);
         int batch = host.Build(Host.Assembler, Host.GearRecipe);
         Assert.StartsWith("Active: 10x  |  Selected: 10x", host.OpenAndApply(batch, 10));
-        Assert.Equal(10, NextCycle(host, Host.Gear));
+        Assert.Equal(10, Support.NextCycle(host, Host.Gear));
         Assert.Equal(4500 * 10, host.PowerOf(host.AssemblerOf(batch).pcId));
     }
 
@@ -31,7 +23,7 @@ public class AssemblerTests
         var host = Support.Start();
         int lab = host.Build(Host.Lab, Host.MatrixRecipe);
         Assert.StartsWith("Active: 3x", host.OpenAndApply(lab, 3));
-        Assert.Equal(3, NextCycle(host, Host.Matrix));
+        Assert.Equal(3, Support.NextCycle(host, Host.Matrix));
     }
 
     [Fact]
@@ -43,7 +35,7 @@ public class AssemblerTests
         Assert.True(host.AssemblerOf(a).replicating);
         host.Engine.Request(host.Factory, a, false, 4);
         Assert.Equal(1, host.State(a).Active);
-        Assert.Equal(1, NextCycle(host, Host.Gear));
+        Assert.Equal(1, Support.NextCycle(host, Host.Gear));
         host.Tick(2);
         Assert.Equal(4, host.State(a).Active);
 
@@ -131,6 +123,6 @@ public class AssemblerTests
         var host = Support.Start();
         Assert.True(Plugin.RegisterRecipeOutputProvider(type => type == ERecipeType.Assemble ? 3 : 1, () => 1));
         host.Build(Host.Assembler, Host.GearRecipe);
-        Assert.Equal(3, NextCycle(host, Host.Gear));
+        Assert.Equal(3, Support.NextCycle(host, Host.Gear));
     }
 }

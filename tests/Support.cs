@@ -27,6 +27,14 @@ static class Support
         return log.ToString();
     }
 
+    /// <summary>Ticks until the building finishes a cycle; what that cycle added to the statistics.</summary>
+    internal static int NextCycle(this Host host, int item)
+    {
+        int before = host.Made(item);
+        for (int t = 0; t < 1000 && host.Made(item) == before; t++) host.Tick();
+        return host.Made(item) - before;
+    }
+
     internal static BatchState State(this Host host, int entity) { return Plugin.Instance.Engine.States[BatchEngine.Key(1, entity)]; }
     internal static bool PanelShown(this Host host) { var root = host.Panel<UnityEngine.GameObject>("root"); return root != null && root.activeSelf; }
     internal static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> Patched() { return HarmonyLib.Harmony.GetAllPatchedMethods().Where(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0); }
