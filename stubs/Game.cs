@@ -118,7 +118,15 @@ public struct PowerConsumerComponent
 /// <summary>The 1x production cycle shared by assemblers and labs.</summary>
 static class Production
 {
-    internal static int[] Slots(int[] items) { return new int[items == null ? 0 : items.Length]; }
+    static int[] Slots(int[] items) { return new int[items == null ? 0 : items.Length]; }
+
+    /// <summary>The recipe's data, with empty input and output slots for it.</summary>
+    internal static RecipeExecuteData Load(int recipe, out int[] served, out int[] needs, out int[] produced)
+    {
+        var data = RecipeExecuteData.From(recipe);
+        served = Slots(data?.requires); needs = Slots(data?.requires); produced = Slots(data?.products);
+        return data;
+    }
 
     /// <summary>A slot asks for its item while it holds less than target cycles' worth.</summary>
     internal static void Needs(RecipeExecuteData data, int[] served, int[] needs, Func<int, long> target)
@@ -166,10 +174,7 @@ public struct AssemblerComponent
     public void SetRecipe(int recipe)
     {
         recipeId = recipe;
-        recipeExecuteData = RecipeExecuteData.From(recipe);
-        served = Production.Slots(recipeExecuteData?.requires);
-        needs = Production.Slots(recipeExecuteData?.requires);
-        produced = Production.Slots(recipeExecuteData?.products);
+        recipeExecuteData = Production.Load(recipe, out served, out needs, out produced);
         replicating = false; time = extraTime = 0;
     }
 
@@ -203,10 +208,7 @@ public struct LabComponent
     {
         researchMode = false;
         recipeId = recipe;
-        recipeExecuteData = RecipeExecuteData.From(recipe);
-        served = Production.Slots(recipeExecuteData?.requires);
-        needs = Production.Slots(recipeExecuteData?.requires);
-        produced = Production.Slots(recipeExecuteData?.products);
+        recipeExecuteData = Production.Load(recipe, out served, out needs, out produced);
         replicating = false; time = extraTime = 0;
     }
 
