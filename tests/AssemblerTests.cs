@@ -106,6 +106,21 @@ public class AssemblerTests
     }
 
     [Fact]
+    public void AnUpgradedBuildingKeepsItsSize()
+    {
+        var host = Support.Start();
+        int a = host.Build(Host.Assembler, Host.GearRecipe);
+        host.Engine.Request(host.Factory, a, false, 4);
+        host.Entity(a).protoId = Host.AssemblerMk2;
+        host.Tick();
+        Assert.Equal(Host.AssemblerMk2, host.State(a).Proto);
+        host.Entity(a).protoId = Host.Lab;
+        host.AssemblerOf(a).SetRecipe(Host.MatrixRecipe);
+        host.Tick();
+        Assert.Equal(1, BatchEngine.Multiplier(host.AssemblerOf(a).recipeExecuteData));
+    }
+
+    [Fact]
     public void RemovingTheBuildingDropsItsState()
     {
         var host = Support.Start();
