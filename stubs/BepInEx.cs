@@ -151,7 +151,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
         public void LogInfo(object data) { Write("Info", data); }
-        public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error", data); }
         void Write(string level, object data) { Console.WriteLine("[" + level.PadRight(8) + ":" + SourceName + "] " + data); }
     }

@@ -105,7 +105,7 @@ public struct AnimData
 
 public struct PowerConsumerComponent
 {
-    public int id, entityId;
+    public int id;
     public long workEnergyPerTick, idleEnergyPerTick, requiredEnergy;
 
     /// <summary>permillage 1000 is the full work energy.</summary>
@@ -392,24 +392,22 @@ public class PowerSystem
     public PowerConsumerComponent[] consumerPool = new PowerConsumerComponent[PlanetFactory.Capacity];
     public PowerExchangerComponent[] excPool = new PowerExchangerComponent[PlanetFactory.Capacity];
     public int consumerCursor = 1, excCursor = 1;
-    public long generationPerTick = 1000000000L, demandPerTick, exchangedPerTick;
+    public long generationPerTick = 1000000000L;
     public float satisfaction = 1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GameTick()
     {
-        demandPerTick = 0;
-        for (int i = 1; i < consumerCursor; i++) if (consumerPool[i].id == i) demandPerTick += consumerPool[i].requiredEnergy;
-        satisfaction = demandPerTick <= generationPerTick ? 1f : (float)generationPerTick / demandPerTick;
-        long surplus = Math.Max(0L, generationPerTick - demandPerTick);
-        exchangedPerTick = 0;
+        long demand = 0;
+        for (int i = 1; i < consumerCursor; i++) if (consumerPool[i].id == i) demand += consumerPool[i].requiredEnergy;
+        satisfaction = demand <= generationPerTick ? 1f : (float)generationPerTick / demand;
+        long surplus = Math.Max(0L, generationPerTick - demand);
         for (int i = 1; i < excCursor; i++)
         {
             if (excPool[i].id != i || excPool[i].targetState <= 0f) continue;
             excPool[i].Pick(factory.cargoTraffic);
             excPool[i].InputCaps();
-            long taken = excPool[i].InputUpdate(surplus, factory.entityAnimPool, factory.productRegister, factory.consumeRegister);
-            surplus -= taken; exchangedPerTick += taken;
+            surplus -= excPool[i].InputUpdate(surplus, factory.entityAnimPool, factory.productRegister, factory.consumeRegister);
         }
     }
 
@@ -546,10 +544,10 @@ public class PlanetFactory
         powerSystem.GameTick();
     }
 
-    int Consumer(int entityId, ItemProto proto)
+    int Consumer(ItemProto proto)
     {
         int id = powerSystem.consumerCursor++;
-        powerSystem.consumerPool[id] = new PowerConsumerComponent { id = id, entityId = entityId, workEnergyPerTick = proto.workEnergyPerTick, idleEnergyPerTick = proto.idleEnergyPerTick };
+        powerSystem.consumerPool[id] = new PowerConsumerComponent { id = id, workEnergyPerTick = proto.workEnergyPerTick, idleEnergyPerTick = proto.idleEnergyPerTick };
         return id;
     }
 
@@ -566,19 +564,19 @@ public class PlanetFactory
         {
             case BuildingType.Assembler:
                 entity.assemblerId = fs.assemblerCursor++;
-                fs.assemblerPool[entity.assemblerId] = new AssemblerComponent { id = entity.assemblerId, entityId = id, pcId = Consumer(id, proto), recipeType = proto.recipeType, speed = 10000, speedOverride = 10000 };
+                fs.assemblerPool[entity.assemblerId] = new AssemblerComponent { id = entity.assemblerId, entityId = id, pcId = Consumer(proto), recipeType = proto.recipeType, speed = 10000, speedOverride = 10000 };
                 fs.assemblerPool[entity.assemblerId].SetRecipe(recipe);
                 break;
             case BuildingType.Lab:
                 entity.labId = fs.labCursor++;
-                fs.labPool[entity.labId] = new LabComponent { id = entity.labId, entityId = id, pcId = Consumer(id, proto), speed = 10000, speedOverride = 10000 };
+                fs.labPool[entity.labId] = new LabComponent { id = entity.labId, entityId = id, pcId = Consumer(proto), speed = 10000, speedOverride = 10000 };
                 if (recipe > 0) fs.labPool[entity.labId].SetRecipe(recipe); else fs.labPool[entity.labId].SetResearch();
                 break;
             case BuildingType.Fractionate:
                 entity.fractionatorId = fs.fractionatorCursor++;
                 fs.fractionatorPool[entity.fractionatorId] = new FractionatorComponent
                 {
-                    id = entity.fractionatorId, entityId = id, pcId = Consumer(id, proto), fluidId = proto.fluidId, productId = proto.productId,
+                    id = entity.fractionatorId, entityId = id, pcId = Consumer(proto), fluidId = proto.fluidId, productId = proto.productId,
                     produceProb = proto.produceProb, fluidInputMax = proto.fluidInputMax, fluidOutputMax = proto.fluidOutputMax,
                     productOutputMax = proto.productOutputMax, seed = (uint)id
                 };
