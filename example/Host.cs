@@ -89,11 +89,13 @@ public sealed class Host
         return Status;
     }
 
-    public string OpenAndApply(int entity, int amount)
+    public string OpenAndApply(int entity, int amount) { return OpenAndApply(entity, amount.ToString()); }
+
+    public string OpenAndApply(int entity, string amount)
     {
         CloseWindows();
         Open(entity);
-        return Apply(amount.ToString());
+        return Apply(amount);
     }
 
     /// <summary>

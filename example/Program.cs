@@ -1,5 +1,5 @@
 // The start: `dotnet run --project example -- N` loads DSPModSave and the plugin through the
-// loader stand-in, builds one planet, applies N machines through the panel beside each
+// loader stand-in, builds one planet, types N into the panel beside each
 // machine's window, runs a minute of game time and prints what each building did; then saves,
 // loads the save into the running game and prints the sizes restored.
 using System;
@@ -12,7 +12,7 @@ static class Program
 
     static int Main(string[] args)
     {
-        int n = args.Length > 0 ? int.Parse(args[0]) : 10;
+        string n = args.Length > 0 ? args[0] : "10";
         var host = Host.Start();
         if (Plugin.Instance == null || Plugin.Instance.Panel == null) { Console.WriteLine("The plugin did not load."); return 1; }
 
