@@ -36,7 +36,7 @@ static class Program
             f.fluidInputMax + "/" + f.fluidOutputMax + "/" + f.productOutputMax + ", drawing " + host.PowerOf(f.pcId) * 60 / 1000 + " kW");
         Console.WriteLine("  Charging exchanger: " + host.Made(Host.Full) + " full accumulators made, " + host.ExchangerOf(exchanger).currEnergyPerTick * 60 / 1000 + " kW taken on the last tick");
 
-        string save = Path.Combine(Path.GetTempPath(), "honey-example-" + Environment.ProcessId + ".sav");
+        string save = Path.Combine(Path.GetTempPath(), "example-" + Environment.ProcessId + ".sav");
         crecheng.DSPModSave.DSPModSave.Save(save);
         Plugin.Instance.IntoOtherSave();
         crecheng.DSPModSave.DSPModSave.Load(save);

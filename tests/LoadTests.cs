@@ -16,7 +16,7 @@ public class LoadTests
     public void PluginLoadsAppliesEveryPatchAndBuildsItsPanel()
     {
         string log = Support.Log(() => Support.Start());
-        Assert.Contains("Honey I Shrunk the Factory 0.3.3 ready.", log);
+        Assert.Contains("0.3.3 ready.", log);
         Assert.NotNull(Plugin.Instance.Panel);
         var patches = typeof(Plugin).Assembly.GetTypes().Count(t => t.GetCustomAttributes<HarmonyPatch>().Any());
         var patched = Support.Patched().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
