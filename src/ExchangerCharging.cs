@@ -617,6 +617,9 @@ namespace QuavaVex.HoneyIShrunkTheFactory
             if (root == null) Create(anchor);
             root.SetActive(true);
             factory = target; entity = targetEntity; lab = targetLab;
+            // The slider follows a changed maximum, as the presets do; programmatic changes leave
+            // the text alone.
+            refreshing = true; slider.maxValue = plugin.Maximum.Value; refreshing = false;
             if (external)
             {
                 int shared = Plugin.ExternalMultiplier();

@@ -57,6 +57,10 @@ public class PanelTests
         Assert.Equal("13", host.Panel<InputField>("amount").text);
         Assert.Equal("Enter a whole number from 1 to 20.", host.Apply("30"));
         Assert.False(host.HasState(assembler) && host.State(assembler).Requested == 30);
+        Plugin.Instance.Maximum.Value = 40;
+        Frames.Step();
+        slider.value = 50;
+        Assert.Equal("40", host.Panel<InputField>("amount").text);
     }
 
     [Fact]
