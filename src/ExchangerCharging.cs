@@ -17,13 +17,13 @@ namespace QuavaVex.HoneyIShrunkTheFactory
         internal static long Rate(ref PowerExchangerComponent machine, int n)
         {
             // Average spray increments per empty item, clamped to 0..10 to index accTableMilli;
-            // for example emptyInc 8 over emptyCount 4 gives state 2. With no empty items the
+            // for example emptyInc 8 over emptyCount 4 gives level 2. With no empty items the
             // unsprayed entry 0 is used.
-            int state = machine.emptyCount > 0
+            int level = machine.emptyCount > 0
                 ? Math.Max(0, Math.Min(10, machine.emptyInc / machine.emptyCount))
                 : 0;
             double value = Math.Max(0L, machine.energyPerTick) *
-                (1d + Cargo.accTableMilli[state]) * BatchMath.Clamp(n);
+                (1d + Cargo.accTableMilli[level]) * BatchMath.Clamp(n);
             // NaN and negative results become 0 and large ones MaxRate, so the cast to long never
             // sees an out-of-range double.
             return double.IsNaN(value)

@@ -23,11 +23,11 @@ return
 ;
  // Items per cargo unit; with no cargo recorded, 4 is assumed and the branch below computes gain
  // from the item count instead.
- var probability=cargo>0.0001?machine.fluidInputCount/cargo:4.0;
+ var itemsPerCargo=cargo>0.0001?machine.fluidInputCount/cargo:4.0;
  // A limit that is NaN, infinite or below 1 falls back to 30.
  var cargoLimit=CargoLimit();if(double.IsNaN(cargoLimit)||double.IsInfinity(cargoLimit)||cargoLimit<1.0)
 cargoLimit=30;
- var gain=power*(1000.0/6.0)*Math.Min(cargo,cargoLimit*n)*probability+0.75*n;
+ var gain=power*(1000.0/6.0)*Math.Min(cargo,cargoLimit*n)*itemsPerCargo+0.75*n;
  if(cargo<=0.0001)
 {
 gain=power*(1000.0/6.0)*Math.Min(machine.fluidInputCount/4.0,cargoLimit*n)*4.0+0.75*n;
@@ -65,7 +65,7 @@ oldLevel+1),ref machine.seed);var produced=lowYield+highYield;var residue=limit-
 machine.fluidInputCount-=limit;
  machine.fluidInputInc-=(int)consumedIncrement;
 // Cargo shrinks by the converted items divided by items per cargo unit, clamped at zero.
-machine.fluidInputCargoCount=(float)Math.Max(0.0,cargo-limit/probability);
+machine.fluidInputCargoCount=(float)Math.Max(0.0,cargo-limit/itemsPerCargo);
  // An empty input clears cargo and inc so rounding leftovers do not survive.
  if(machine.fluidInputCount==0){machine.fluidInputCargoCount=0;machine.fluidInputInc=0;}
  machine.productOutputCount+=produced;machine.fluidOutputCount+=residue;machine.fluidOutputInc+=(int)outputIncrement;
@@ -144,12 +144,12 @@ __instance.fluidOutputCount<__instance.fluidOutputMax;__result=power>=0.1f&&__in
   var multiplier=FractionPowerBindings.Multiplier(pcPool,__instance.pcId);if(multiplier<=1)return true;
   // A bound but out-of-range consumer skips both the game's code and this one.
   if(__instance.pcId<=0||__instance.pcId>=pcPool.Length)return false;
-  double current=Math.Max(0f,__instance.fluidInputCargoCount);var probability=current>0.0001?__instance.fluidInputCount/current:4.0;
+  double cargo=Math.Max(0f,__instance.fluidInputCargoCount);var itemsPerCargo=cargo>0.0001?__instance.fluidInputCount/cargo:4.0;
   // Cargo is divided back to one machine's share and capped at 30 before the surplus over 30 items
   // is taken. With 90 cargo, multiplier 3 and 360 items this is 30*4-30=90, so power is
   // (90*50+1000) times the spray ratio, then scaled by the multiplier.
-  var cargo=Math.Max(0.0,Math.Min(current/multiplier,30.0)*probability-30.0);
-  var power=((cargo*50.0+1000.0)*Cargo.powerTableRatio[__instance.incLevel]+0.5);
+  var surplus=Math.Max(0.0,Math.Min(cargo/multiplier,30.0)*itemsPerCargo-30.0);
+  var power=((surplus*50.0+1000.0)*Cargo.powerTableRatio[__instance.incLevel]+0.5);
   pcPool[__instance.pcId].SetRequiredEnergy(__instance.isWorking,(int)Math.Min(int.MaxValue,power));
   pcPool[__instance.pcId].requiredEnergy=BatchMath.Energy(pcPool[__instance.pcId].requiredEnergy,multiplier);
   return false;

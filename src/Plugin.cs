@@ -99,9 +99,9 @@ namespace QuavaVex.HoneyIShrunkTheFactory
             {
                 // If FactoryOverclock is loaded but its limit method cannot be bound, the throw
                 // disables the whole plugin rather than running with the wrong fractionator limit.
-                if (Chainloader.PluginInfos.TryGetValue("com.Valoneu.FactoryOverclock", out PluginInfo factory))
+                if (Chainloader.PluginInfos.TryGetValue("com.Valoneu.FactoryOverclock", out PluginInfo overclock))
                 {
-                    Type patcher = factory.Instance.GetType().Assembly.GetType("FactoryOverclock.BeltPatcher");
+                    Type patcher = overclock.Instance.GetType().Assembly.GetType("FactoryOverclock.BeltPatcher");
                     MethodInfo fractionator = patcher == null ? null : AccessTools.Method(patcher, "GetFractionatorLimit");
                     if (fractionator == null) throw new InvalidOperationException("FactoryOverclock fractionator adapter could not resolve its throughput limit.");
                     Fractionation.CargoLimit = (Func<double>)Delegate.CreateDelegate(typeof(Func<double>), fractionator);
