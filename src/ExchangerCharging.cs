@@ -36,7 +36,7 @@ namespace QuavaVex.HoneyIShrunkTheFactory
         /// </summary>
         internal static int Conversions(ref PowerExchangerComponent machine)
         {
-            int count = Math.Max(0, Math.Min((int)machine.emptyCount, 20 - machine.fullCount));
+            int count = Math.Max(0, Math.Min(machine.emptyCount, 20 - machine.fullCount));
             if (machine.emptyCount > 0 && machine.emptyInc > 0)
             {
                 // Rounded-up increments per item, so the limit holds even for items carrying the
@@ -117,10 +117,10 @@ namespace QuavaVex.HoneyIShrunkTheFactory
                 int decrement = baseIncrement * count + staleRemainder;
                 // Counts and increments move from the empty stack to the full stack, so the total
                 // increments across both stacks are unchanged.
-                machine.emptyCount = (short)(machine.emptyCount - (short)count);
-                machine.emptyInc = (short)(machine.emptyInc - (short)decrement);
-                machine.fullCount = (short)(machine.fullCount + (short)count);
-                machine.fullInc = (short)(machine.fullInc + (short)decrement);
+                machine.emptyCount = (short)(machine.emptyCount - count);
+                machine.emptyInc = (short)(machine.emptyInc - decrement);
+                machine.fullCount = (short)(machine.fullCount + count);
+                machine.fullInc = (short)(machine.fullInc + decrement);
                 // Register updates lock the array itself. Other writers exclude this only if they
                 // lock the same array.
                 lock (products)
@@ -245,8 +245,8 @@ namespace QuavaVex.HoneyIShrunkTheFactory
                 // Animation state is the share of the full Rate actually used, as a percentage
                 // capped at 100. For example, 300 taken out of 1200 gives 25. Power shows how full
                 // the pool is as 0..1.
-                animPool[__instance.entityId].state = (uint)(capacity > 0L
-                    ? (int)(uint)Math.Min(100d, __result * 100d / capacity) : 0);
+                animPool[__instance.entityId].state = capacity > 0L
+                    ? (uint)Math.Min(100d, __result * 100d / capacity) : 0u;
                 animPool[__instance.entityId].power = __instance.maxPoolEnergy > 0L
                     ? (float)((double)__instance.currPoolEnergy / __instance.maxPoolEnergy) : 0f;
             }

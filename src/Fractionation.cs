@@ -51,8 +51,8 @@ machine.progress=(int)(progress-limit*10000L);
  // the rest oldLevel plus one, and floor-level items are taken first. With inc 10 over 4 items,
  // oldLevel is 2 and remainder 2, and taking all 4 consumes 2*2+2*3=10, so draining the input
  // always consumes its whole inc.
- var increment=Math.Max(0,machine.fluidInputInc);var oldLevel=(int)increment/machine.fluidInputCount;
-var remainder=(int)increment%machine.fluidInputCount;
+ var increment=Math.Max(0,machine.fluidInputInc);var oldLevel=increment/machine.fluidInputCount;
+var remainder=increment%machine.fluidInputCount;
 var low=Math.Min(limit,machine.fluidInputCount-remainder);var high=limit-low;
  var chance=machine.produceProb;
  // Both draws advance machine.seed, so their order fixes the random sequence.

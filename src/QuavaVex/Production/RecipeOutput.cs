@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace QuavaVex.Production
 {
@@ -73,16 +72,12 @@ namespace QuavaVex.Production
                     produced[slot] = checked(before[slot] + simulated * multiplier);
                     if (simulated > 0 && register != null)
                     {
-                        bool held = false;
-                        object gate = register;
-                        try
+                        lock (register)
                         {
-                            Monitor.Enter(gate, ref held);
                             // The register array can be shared across threads, hence the lock. It
                             // gets multiplier − 1 extra units for each simulated unit.
-                            register[recipe.products[slot]] = register[recipe.products[slot]] + simulated * (multiplier - 1);
+                            register[recipe.products[slot]] += simulated * (multiplier - 1);
                         }
-                        finally { if (held) Monitor.Exit(gate); }
                     }
                 }
             }
