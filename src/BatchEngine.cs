@@ -308,7 +308,7 @@ namespace QuavaVex.HoneyIShrunkTheFactory
                 s.DoubleBaseBuffer = version >= 4 && r.ReadBoolean();
                 // Sizes must be 1-1000, the range Clamp produces. A repeated planet and entity
                 // pair rejects the whole payload.
-                if (s.Planet <= 0 || s.Entity <= 0 || s.Proto <= 0 || s.Requested < 1 || s.Requested > 1000 || s.Active < 1 || s.Active > 1000 || s.Recipe < 0 || imported.ContainsKey(Key(s.Planet, s.Entity))) throw new InvalidDataException("Invalid machine batch record.");
+                if (s.Planet <= 0 || s.Entity <= 0 || s.Proto <= 0 || s.Requested < 1 || s.Requested > BatchMath.HardLimit || s.Active < 1 || s.Active > BatchMath.HardLimit || s.Recipe < 0 || imported.ContainsKey(Key(s.Planet, s.Entity))) throw new InvalidDataException("Invalid machine batch record.");
                 if (s.BaseInput < 0 || s.BaseFluid < 0 || s.BaseProduct < 0 || (s.Fractionator && (s.Lab || s.BaseInput == 0 || s.BaseFluid == 0 || s.BaseProduct == 0))) throw new InvalidDataException("Invalid fractionator capacities.");
                 if (s.Exchanger && (s.Lab || s.Fractionator || s.Recipe != 0)) throw new InvalidDataException("Invalid exchanger record.");
                 imported.Add(Key(s.Planet, s.Entity), s);

@@ -84,9 +84,9 @@ namespace QuavaVex.HoneyIShrunkTheFactory
 
         void Awake()
         {
-            Maximum = Config.Bind("Production", "MaximumMultiplier", 1000, new ConfigDescription(
+            Maximum = Config.Bind("Production", "MaximumMultiplier", BatchMath.HardLimit, new ConfigDescription(
                 "Maximum selectable machines per physical building. Existing paid batches retain their size until the recipe is reset. Does not change recipes globally, research speed, storage or belt stacks.",
-                new AcceptableValueRange<int>(1, 1000)));
+                new AcceptableValueRange<int>(1, BatchMath.HardLimit)));
             // Instance is set before the Nebula check, so the static API still sees a plugin
             // there, but Panel stays null and RegisterRecipeOutputProvider returns false.
             Instance = this;
