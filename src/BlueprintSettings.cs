@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Reflection; using HarmonyLib;
+using System; using System.Reflection;
 namespace QuavaVex.HoneyIShrunkTheFactory {
  internal sealed class MultiplierTag { internal int Kind, Proto, Value, Length; internal bool DoubleBaseBuffer; internal int[] Source; }
  internal static class BlueprintSettings {

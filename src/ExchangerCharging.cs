@@ -1,7 +1,6 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace QuavaVex.HoneyIShrunkTheFactory

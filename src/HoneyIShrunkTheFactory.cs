@@ -1,21 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
-using Object = UnityEngine.Object;
-#pragma warning disable CS0618
-#pragma warning disable CS0108
-#pragma warning disable CS0659
-#pragma warning disable CS0661
-#pragma warning disable CS0660
-#pragma warning disable CS0649
 
 namespace QuavaVex.HoneyIShrunkTheFactory
 {
